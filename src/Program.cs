@@ -36,9 +36,9 @@ namespace CCWrapper
 
                 for (int i = 0; i < args.Length; ++i)
                 {
-                    // Only the last ".cpp" argument is kept as the source, and it is lowercased.
+                    // Only the last ".cpp" argument is kept as the source, made absolute.
                     // Every other argument becomes an option, in its original order.
-                    if (args[i].ToLower().EndsWith(".cpp")) Main = Path.GetFullPath(args[i]).ToLower(); else Options += QuoteArgument(args[i]) + " ";
+                    if (args[i].ToLower().EndsWith(".cpp")) Main = Path.GetFullPath(args[i]); else Options += QuoteArgument(args[i]) + " ";
                 }
 
                 // A call with no source file falls through to the catch and returns 1.
@@ -86,6 +86,11 @@ namespace CCWrapper
                         // "c".
                         if ((line.ToLower().Replace(":\\", "|\\").Split(':')[0].Contains(".cpp") || line.ToLower().Replace(":\\", "|\\").Split(':')[0].Contains(".h")))
                         {
+                            // Lines with fewer ':' than the three of "a.cpp:1: error: ...", such as
+                            // gcc's quoted source lines and the "from a.cpp:1:" lines that go on
+                            // from "In file included from", are dropped.
+                            if (line.Replace(":\\", "|\\").Split(':').Length < 4) continue;
+
                             var a = e.Replace(":\\", "|\\");
                             var FILE = a.Substring(0, a.IndexOf(':')).Replace("|\\", ":\\");
 
