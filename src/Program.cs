@@ -84,12 +84,13 @@ namespace CCWrapper
                         // Drive letters are masked as "|\" before splitting on ':', so
                         // "c:\src\a.cpp:12:5: error" yields "c:\src\a.cpp" as the file rather than
                         // "c".
-                        if ((line.ToLower().Replace(":\\", "|\\").Split(':')[0].Contains(".cpp") || line.ToLower().Replace(":\\", "|\\").Split(':')[0].Contains(".h")))
+                        var fields = line.ToLower().Replace(":\\", "|\\").Split(':');
+                        if ((fields[0].Contains(".cpp") || fields[0].Contains(".h")))
                         {
                             // Lines with fewer ':' than the three of "a.cpp:1: error: ...", such as
                             // gcc's quoted source lines and the "from a.cpp:1:" lines that go on
                             // from "In file included from", are dropped.
-                            if (line.Replace(":\\", "|\\").Split(':').Length < 4) continue;
+                            if (fields.Length < 4) continue;
 
                             var a = e.Replace(":\\", "|\\");
                             var FILE = a.Substring(0, a.IndexOf(':')).Replace("|\\", ":\\");
