@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
 namespace CCWrapper
@@ -18,7 +19,10 @@ namespace CCWrapper
         static string QuoteArgument(string Value)
         {
             if (Value.IndexOf(' ') < 0 && Value.IndexOf('\t') < 0 && Value.IndexOf('"') < 0) return Value;
-            return "\"" + Value.Replace("\"", "\\\"") + "\"";
+            // Backslashes are doubled where they come before a quote or the closing quote, so
+            // that they stay literal.
+            Value = Regex.Replace(Value, @"(\\*)""", @"$1$1\""");
+            return "\"" + Regex.Replace(Value, @"(\\+)\z", "$1$1") + "\"";
         }
 
         static int Main(string[] args)
@@ -67,7 +71,7 @@ namespace CCWrapper
 
                         // Messages from the compiler driver itself carry no location, so they are
                         // reported as a plain error after their first two ':' fields are removed.
-                        if (line.ToLower().StartsWith(cc + ":"))
+                        if (line.ToLower().StartsWith(cc.ToLower() + ":"))
                         {
                             var message = e.Substring(e.IndexOf(':') + 1);
                             message = message.Substring(message.IndexOf(':') + 1);
@@ -87,10 +91,10 @@ namespace CCWrapper
                         var fields = line.ToLower().Replace(":\\", "|\\").Split(':');
                         if ((fields[0].Contains(".cpp") || fields[0].Contains(".h")))
                         {
-                            // Lines with fewer ':' than the three of "a.cpp:1: error: ...", such as
-                            // gcc's quoted source lines and the "from a.cpp:1:" lines that go on
-                            // from "In file included from", are dropped.
-                            if (fields.Length < 4) continue;
+                            // Lines with fewer ':' than the two of "a.cpp:1: text", such as gcc's
+                            // quoted source lines, and the "from a.cpp:1:" lines that go on from
+                            // "In file included from", with nothing after their line, are dropped.
+                            if (fields.Length < 3 || fields[2].Length == 0) continue;
 
                             var a = e.Replace(":\\", "|\\");
                             var FILE = a.Substring(0, a.IndexOf(':')).Replace("|\\", ":\\");
@@ -103,7 +107,7 @@ namespace CCWrapper
                             if (!IsNumeric(LINE)) continue;
 
                             a = a.Substring(a.IndexOf(':') + 1);
-                            var CHAR = a.Substring(0, a.IndexOf(':')).Trim();
+                            var CHAR = a.Split(':')[0].Trim();
 
                             // Messages that carry no column are printed as "file(line) :" without
                             // one.

@@ -45,6 +45,8 @@ namespace CCWrapper.Tests
 
             Assert.Equal((0, ""), result);
             Assert.True(File.Exists(Path.Combine(Dir, "hello world.o")));
+            Assert.Equal((0, ""), Run("-o", "hello world\\", "-c", "Src/Hello.cpp"));
+            Assert.True(File.Exists(Path.Combine(Dir, "hello world\\")));
         }
 
         [Fact]
@@ -62,6 +64,9 @@ namespace CCWrapper.Tests
 
             var inc = Write("inc.cpp", "#include \"missing.h\"\nint main() {}\n");
             Assert.Equal((1, inc + "(1,10) : fatal error: missing.h: No such file or directory\n"), Run("inc.cpp"));
+
+            var tpl = Write("tpl.cpp", "template <class T> void f(T t) { t.g(); }\nint main() { f(1); }\n");
+            Assert.Equal((1, tpl + "(2) :   required from here\n" + tpl + "(1) : error: request for member 'g' in 't', which is of non-class type 'int'\n"), Run("tpl.cpp", "-fno-show-column"));
         }
 
         [Fact]
