@@ -89,7 +89,7 @@ namespace CCWrapper
                         // "c:\src\a.cpp:12:5: error" yields "c:\src\a.cpp" as the file rather than
                         // "c".
                         var fields = line.ToLower().Replace(":\\", "|\\").Split(':');
-                        if ((fields[0].Contains(".cpp") || fields[0].Contains(".h")))
+                        if (fields[0].Contains(".cpp") || fields[0].Contains(".h"))
                         {
                             // Lines with fewer ':' than the two of "a.cpp:1: text", such as gcc's
                             // quoted source lines, and the "from a.cpp:1:" lines that go on from
@@ -113,14 +113,11 @@ namespace CCWrapper
                             // one.
                             if (!IsNumeric(CHAR))
                             {
-                                var message = a;
-                                Console.WriteLine("{0:S}({1:S}) :{2:S}", FILE, LINE, message);
+                                Console.WriteLine("{0:S}({1:S}) :{2:S}", FILE, LINE, a);
                             }
                             else {
                                 a = a.Substring(a.IndexOf(':') + 1);
-
-                                var message = a;
-                                Console.WriteLine("{0:S}({1:S},{2:S}) :{3:S}", FILE, LINE, CHAR, message);
+                                Console.WriteLine("{0:S}({1:S},{2:S}) :{3:S}", FILE, LINE, CHAR, a);
                             }
 
                             continue;
