@@ -96,28 +96,28 @@ namespace CCWrapper
                             // "In file included from", with nothing after their line, are dropped.
                             if (fields.Length < 3 || fields[2].Length == 0) continue;
 
-                            var a = e.Replace(":\\", "|\\");
-                            var FILE = a.Substring(0, a.IndexOf(':')).Replace("|\\", ":\\");
+                            var rest = e.Replace(":\\", "|\\");
+                            var FILE = rest.Substring(0, rest.IndexOf(':')).Replace("|\\", ":\\");
 
-                            a = a.Substring(a.IndexOf(':') + 1);
-                            var LINE = a.Substring(0, a.IndexOf(':')).Trim();
+                            rest = rest.Substring(rest.IndexOf(':') + 1);
+                            var LINE = rest.Substring(0, rest.IndexOf(':')).Trim();
 
                             // Lines whose second field is not a number, such as "a.cpp: In
                             // function ...", are dropped.
                             if (!IsNumeric(LINE)) continue;
 
-                            a = a.Substring(a.IndexOf(':') + 1);
-                            var CHAR = a.Split(':')[0].Trim();
+                            rest = rest.Substring(rest.IndexOf(':') + 1);
+                            var CHAR = rest.Split(':')[0].Trim();
 
                             // Messages that carry no column are printed as "file(line) :" without
                             // one.
                             if (!IsNumeric(CHAR))
                             {
-                                Console.WriteLine("{0:S}({1:S}) :{2:S}", FILE, LINE, a);
+                                Console.WriteLine("{0:S}({1:S}) :{2:S}", FILE, LINE, rest);
                             }
                             else {
-                                a = a.Substring(a.IndexOf(':') + 1);
-                                Console.WriteLine("{0:S}({1:S},{2:S}) :{3:S}", FILE, LINE, CHAR, a);
+                                rest = rest.Substring(rest.IndexOf(':') + 1);
+                                Console.WriteLine("{0:S}({1:S},{2:S}) :{3:S}", FILE, LINE, CHAR, rest);
                             }
 
                             continue;
